@@ -498,6 +498,17 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
             // Any change type not listed below returns None.
             VersionControlFile.VersionControlActionEnum action = VersionControlFile.VersionControlActionEnum.None;
 
+            // ChangeType is a flags value: a combined one such as Edit together with Encoding
+            // takes the action of the first of these flags that it holds.
+            foreach (ChangeType singleType in new ChangeType[] { ChangeType.Add, ChangeType.Delete, ChangeType.Undelete, ChangeType.Edit, ChangeType.Merge, ChangeType.Encoding, ChangeType.Rename, ChangeType.Branch, ChangeType.Lock })
+            {
+                if ((changeType & singleType) == singleType)
+                {
+                    changeType = singleType;
+                    break;
+                }
+            }
+
             switch (changeType)
             {
                 case ChangeType.Add:
@@ -507,9 +518,6 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                     action = VersionControlFile.VersionControlActionEnum.Delete;
                     break;
                 case ChangeType.Edit:
-                // ChangeType is a flags value, and the switch only matches these exact single
-                // values. A combined value such as Edit together with Encoding hits no case and
-                // keeps the None default.
                 case ChangeType.Merge:
                     action = VersionControlFile.VersionControlActionEnum.Modify;
                     break;
@@ -540,12 +548,16 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
         {
             bool propertiesChanged = false;
             bool contentChanged = false;
+            // Each flag of a combined change type counts. A changeset with no changes leaves
+            // both flags false.
             foreach (Change change in changeset.Changes)
+            foreach (ChangeType changeType in Enum.GetValues(typeof(ChangeType)))
             {
-                // The same flags rule applies here. A change whose type combines several flags
-                // matches neither switch and sets neither flag. A changeset with no changes leaves
-                // both flags false.
-                switch (change.ChangeType)
+                if ((change.ChangeType & changeType) != changeType)
+                {
+                    continue;
+                }
+                switch (changeType)
                 {
                     case ChangeType.Edit:
                     case ChangeType.Merge:
@@ -557,7 +569,7 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                 }
 
                 //We only track changesets/versions and other properties in the properties flag
-                switch (change.ChangeType)
+                switch (changeType)
                 {
                     case ChangeType.Branch:
                     case ChangeType.Lock:
@@ -910,6 +922,10 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                 return versionRevision;
             }
             catch (VersionControlAuthenticationException exception)
+            {
+                throw exception;
+            }
+            catch (VersionControlArtifactNotFoundException exception)
             {
                 throw exception;
             }
