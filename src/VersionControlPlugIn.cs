@@ -671,10 +671,8 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                         if (filters["Message"] != null)
                         {
                             string filterMessage = (string)filters["Message"];
-                            // A changeset with a null comment makes Contains throw here whenever a
-                            // message filter is set. The error is then logged and reported as a
-                            // general failure.
-                            if (!revision.Message.Contains(filterMessage))
+                            // A changeset with a null comment does not match a message filter.
+                            if (revision.Message == null || !revision.Message.Contains(filterMessage))
                             {
                                 matches = false;
                             }
@@ -693,11 +691,9 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                             }
                             if (filterRange.EndDate.HasValue)
                             {
-                                // The end bound is cut to midnight of its day. With EndDate 5
-                                // March, a revision made on 5 March at 10:00 is later than 5 March
-                                // 00:00 and is dropped, so only revisions up to the very start of
-                                // the end day pass.
-                                if (revision.UpdateDate > filterRange.EndDate.Value.Date)
+                                // The end day is kept whole: with EndDate 5 March, a revision
+                                // made on 5 March at 10:00 passes, one on 6 March does not.
+                                if (revision.UpdateDate >= filterRange.EndDate.Value.Date.AddDays(1))
                                 {
                                     matches = false;
                                 }
@@ -1024,9 +1020,8 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                         if (filters["Message"] != null)
                         {
                             string filterMessage = (string)filters["Message"];
-                            // With a message filter set, a null comment throws, and the error is
-                            // reported as a general failure.
-                            if (!revision.Message.Contains(filterMessage))
+                            // With a message filter set, a changeset with a null comment is left out.
+                            if (revision.Message == null || !revision.Message.Contains(filterMessage))
                             {
                                 matches = false;
                             }
@@ -1043,9 +1038,8 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                             }
                             if (filterRange.EndDate.HasValue)
                             {
-                                // Midnight of the end day is the upper bound, so revisions later
-                                // on that day fall outside the range.
-                                if (revision.UpdateDate > filterRange.EndDate.Value.Date)
+                                // Revisions made at any time on the end day are in the range.
+                                if (revision.UpdateDate >= filterRange.EndDate.Value.Date.AddDays(1))
                                 {
                                     matches = false;
                                 }
@@ -1257,9 +1251,9 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                             }
                             if (filterRange.EndDate.HasValue)
                             {
-                                // As with revisions, the end bound is midnight of the end day, so
-                                // files updated later that same day are excluded.
-                                if (file.LastUpdated > filterRange.EndDate.Value.Date)
+                                // As with revisions, files updated at any time on the end day are
+                                // in the range.
+                                if (file.LastUpdated >= filterRange.EndDate.Value.Date.AddDays(1))
                                 {
                                     matches = false;
                                 }
@@ -1434,7 +1428,7 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                             }
                             if (filterRange.EndDate.HasValue)
                             {
-                                if (file.LastUpdated > filterRange.EndDate.Value.Date)
+                                if (file.LastUpdated >= filterRange.EndDate.Value.Date.AddDays(1))
                                 {
                                     matches = false;
                                 }

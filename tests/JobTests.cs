@@ -95,6 +95,9 @@ namespace Branonor.SpiraTest.PlugIns.Tests
             object token = this.Connect();
             Assert.Equal("5,4,3,2,1", Names(this.plugIn.RetrieveRevisions(token, null, true, null)));
             Assert.Equal("3", Names(this.plugIn.RetrieveRevisions(token, "Name", true, Filter("ContentChanged", "N"))));
+            // A changeset without a comment fails a message filter; the end day is kept whole
+            Assert.Equal("2", Names(this.plugIn.RetrieveRevisions(token, null, true, Filter("Message", "Greet"))));
+            Assert.Equal("3,2,1", Names(this.plugIn.RetrieveRevisions(token, null, true, Filter("UpdateDate", new DateRange { EndDate = new DateTime(2026, 3, 5) }))));
         }
 
         [Fact]

@@ -32,9 +32,9 @@ namespace Branonor.SpiraTest.PlugIns.Tests
             Assert.Equal("Site.css", Names(this.plugIn.RetrieveFilesByFolder(token, "$/Web/src", null, true, Filter("Name", "css"))));
             Assert.Equal("Default.aspx", Names(this.plugIn.RetrieveFilesByFolder(token, "$/Web/src", null, true, Filter("Size", 1))));
             Assert.Equal("Site.css", Names(this.plugIn.RetrieveFilesByFolder(token, "$/Web/src", null, true, Filter("Revision", "3"))));
-            // Both bounds are cut to midnight: 4 March 14:00 is kept, 5 March 10:00 is past the end
-            DateRange range = new DateRange { StartDate = new DateTime(2026, 3, 4, 18, 0, 0), EndDate = new DateTime(2026, 3, 5, 23, 0, 0) };
-            Assert.Equal("Default.aspx", Names(this.plugIn.RetrieveFilesByFolder(token, "$/Web/src", null, true, Filter("LastUpdated", range))));
+            // The range takes in whole days: 4 March 14:00 and 5 March 10:00 are both in it
+            DateRange range = new DateRange { StartDate = new DateTime(2026, 3, 4, 18, 0, 0), EndDate = new DateTime(2026, 3, 5, 9, 0, 0) };
+            Assert.Equal("Default.aspx,Site.css", Names(this.plugIn.RetrieveFilesByFolder(token, "$/Web/src", null, true, Filter("LastUpdated", range))));
             Assert.Equal("Site.css,Default.aspx", Names(this.plugIn.RetrieveFilesByFolder(token, "$/Web/src", "Size", true, null)));
             Assert.Equal("Default.aspx,Site.css", Names(this.plugIn.RetrieveFilesByFolder(token, "$/Web/src", "Size", false, null)));
             Assert.Equal("logo.svg,Site.css,Default.aspx", Names(this.plugIn.RetrieveFilesForRevision(token, "1", "Name", false, Filter("Action", "Add"))));
@@ -50,7 +50,7 @@ namespace Branonor.SpiraTest.PlugIns.Tests
             Assert.Equal("2", Names(this.plugIn.RetrieveRevisionsForFile(token, fileKey, null, true, Filter("Author", "bo"))));
             Assert.Equal("1", Names(this.plugIn.RetrieveRevisionsForFile(token, fileKey, null, true, Filter("PropertiesChanged", "N"))));
             Assert.Equal("2,1", Names(this.plugIn.RetrieveRevisionsForFile(token, fileKey, null, true, Filter("ContentChanged", "X"))));
-            DateRange range = new DateRange { StartDate = new DateTime(2026, 3, 4, 20, 0, 0) };
+            DateRange range = new DateRange { StartDate = new DateTime(2026, 3, 4, 20, 0, 0), EndDate = new DateTime(2026, 3, 4) };
             Assert.Equal("2", Names(this.plugIn.RetrieveRevisionsForFile(token, fileKey, null, true, Filter("UpdateDate", range))));
             Assert.Equal("alice,alice,bob,bob,carol", String.Join(",", this.plugIn.RetrieveRevisions(token, "Author", true, null).Select(r => r.Author)));
             Assert.Equal("carol,bob,bob,alice,alice", String.Join(",", this.plugIn.RetrieveRevisions(token, "Author", false, null).Select(r => r.Author)));
