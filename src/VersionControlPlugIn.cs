@@ -283,12 +283,22 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                 // downloaded. The stream below still reports the key as given.
                 if (!String.IsNullOrEmpty(revisionKey) && Int32.TryParse(revisionKey, out revision))
                 {
-                    Changeset changeset = vcs.GetChangeset(revision);
+                    // The file's history comes newest first, so its first changeset at or before
+                    // the revision holds the version the file had at that revision.
+                    Changeset changeset = null;
+                    foreach (Changeset fileChangeset in vcs.QueryHistory(item.ServerItem, VersionSpec.Latest, 0, RecursionType.None, null, null, null, int.MaxValue, true, false))
+                    {
+                        if (fileChangeset.ChangesetId <= revision)
+                        {
+                            changeset = fileChangeset;
+                            break;
+                        }
+                    }
                     if (changeset != null)
                     {
                         // Only a file change whose server path equals the current path replaces
-                        // the item. If the file was not touched in that changeset, the latest
-                        // version is kept. If several changes match, the last one wins.
+                        // the item. A revision older than the file keeps the latest version. If
+                        // several changes match, the last one wins.
                         foreach (Change change in changeset.Changes)
                         {
                             if (change.Item.ItemType == ItemType.File && change.Item.ServerItem == item.ServerItem)

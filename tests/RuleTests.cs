@@ -78,7 +78,7 @@ namespace Branonor.SpiraTest.PlugIns.Tests
             VersionControlFileStream first = this.plugIn.OpenFile(token, "$/Web/src/Default.aspx", "1");
             Assert.Equal("first", new StreamReader(first.DataStream).ReadToEnd());
             this.plugIn.CloseFile(first);
-            // A changeset that did not touch the file leaves the latest version
+            // A changeset that did not touch the file gives the version it had then
             VersionControlFileStream untouched = this.plugIn.OpenFile(token, "$/Web/src/Default.aspx", "3");
             Assert.Equal("second text", new StreamReader(untouched.DataStream).ReadToEnd());
             this.plugIn.CloseFile(untouched);
