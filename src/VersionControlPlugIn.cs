@@ -328,6 +328,7 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                 // The stream is left open and the local file kept. The caller must pass the result
                 // to CloseFile to release and delete it.
                 Stream fileStream = File.OpenRead(localPath);
+                tfs.Dispose();
 
                 VersionControlFileStream file = new VersionControlFileStream();
                 file.FileKey = fileKey;
@@ -1003,6 +1004,7 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                     this.SetRevisionFlags(revision, changeset);
                     revisions.Add(revision);
                 }
+                tfs.Dispose();
 
                 //Apply any filters
                 if (filters != null)
