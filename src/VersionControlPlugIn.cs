@@ -319,9 +319,9 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
 
                 //Get the filename
                 string fileName = Path.GetFileName(item.ServerItem);
-                // The local copy is named only by the file name, inside a per-user local
-                // application data folder. Two files with the same name share one local path.
-                string localPath = Path.Combine(downloadLocalPath, fileName);
+                // The local copy is named by a new id and the file name, inside a per-user local
+                // application data folder, so copies opened at the same time never share a path.
+                string localPath = Path.Combine(downloadLocalPath, Guid.NewGuid().ToString("N") + "_" + fileName);
 
                 //Now actually download the file to the local path specified and then return the file
                 item.DownloadFile(localPath);
