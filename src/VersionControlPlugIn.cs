@@ -784,10 +784,10 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
             // number of matches.
             List<VersionControlRevision> allRevisions = this.RetrieveRevisions(token, "", true, null);
             // The pattern allows any run of leading zeros before the id, so for prefix IN and id
-            // 42 both "[IN:42]" and "[IN:0042]" match. Unlike the parser in
-            // RetrieveAssociationsForRevision, it has no IgnoreCase option, so the prefix must
-            // match case exactly: "[in:42]" is not found here.
-            Regex regex = new Regex("\\[" + artifactPrefix + ":[0]*" + artifactId.ToString() +"\\]");
+            // 42 both "[IN:42]" and "[IN:0042]" match. As in the parser in
+            // RetrieveAssociationsForRevision, the prefix matches in any case, so "[in:42]" is
+            // found too.
+            Regex regex = new Regex("\\[" + artifactPrefix + ":[0]*" + artifactId.ToString() +"\\]", RegexOptions.IgnoreCase);
             List<VersionControlRevision> filteredRevisions = new List<VersionControlRevision>();
 
             foreach (VersionControlRevision revision in allRevisions)

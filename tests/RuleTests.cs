@@ -88,9 +88,8 @@ namespace Branonor.SpiraTest.PlugIns.Tests
         public void ArtifactTagRules()
         {
             object token = this.Connect();
-            Assert.Empty(this.plugIn.RetrieveRevisionsForArtifact(token, "in", 42));
-            Assert.Empty(this.plugIn.RetrieveRevisionsForArtifact(token, "IN", 7));
-            Assert.Equal("1", Names(this.plugIn.RetrieveRevisionsForArtifact(token, "in", 7)));
+            Assert.Equal("5,2", Names(this.plugIn.RetrieveRevisionsForArtifact(token, "in", 42)));
+            Assert.Equal("1", Names(this.plugIn.RetrieveRevisionsForArtifact(token, "IN", 7)));
             VersionControlRevisionAssociation association = this.plugIn.RetrieveAssociationsForRevision(token, "2").Single();
             Assert.Equal("IN", association.ArtifactTypePrefix);
             Assert.Equal(42, association.ArtifactId);
