@@ -833,17 +833,17 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                     // square brackets. IgnoreCase makes "[in:7]" count as well as "[IN:7]". A
                     // comment "Fixes [IN:12] and [RQ:3]" yields two associations, one per tag, in
                     // the order they appear. A repeated tag yields a repeated association.
-                    Regex regexit = new Regex(@"\[([A-Z]{2,}):([0-9]+)\]", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-                    MatchCollection regexmatches = regexit.Matches(comment);
+                    Regex tagRegex = new Regex(@"\[([A-Z]{2,}):([0-9]+)\]", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                    MatchCollection tagMatches = tagRegex.Matches(comment);
 
-                    foreach (Match regexmatch in regexmatches)
+                    foreach (Match tagMatch in tagMatches)
                     {
                         VersionControlRevisionAssociation association = new VersionControlRevisionAssociation();
                         // The digit group has no length limit. A tag with more digits than an
                         // Int32 can hold makes Parse throw OverflowException, and the catch below
                         // only handles VersionControlArtifactNotFoundException.
-                        association.ArtifactId = Int32.Parse(regexmatch.Groups[2].Value);
-                        association.ArtifactTypePrefix = regexmatch.Groups[1].Value;
+                        association.ArtifactId = Int32.Parse(tagMatch.Groups[2].Value);
+                        association.ArtifactTypePrefix = tagMatch.Groups[1].Value;
                         association.AssociationDate = revision.UpdateDate;
                         // Associations found from tags carry no comment text of their own. Their
                         // date is the changeset's creation date.
