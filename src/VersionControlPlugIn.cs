@@ -208,7 +208,7 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                 file.Revision = item.ChangesetId.ToString();
                 // Size is in kilobytes rounded up: 0 bytes gives 0, 1 byte gives 1, 1024 bytes
                 // gives 1, and 1025 bytes gives 2.
-                file.Size = (int)Math.Ceiling((double)item.ContentLength / (double)1024);
+                file.Size = (int)Math.Ceiling((double)item.ContentLength / 1024);
 
                 tfs.Dispose();
 
@@ -1186,7 +1186,7 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                             file.RevisionKey = item.ChangesetId.ToString();
                             file.Revision = item.ChangesetId.ToString();
                             // Kilobytes rounded up, as in RetrieveFile: 1025 bytes become 2.
-                            file.Size = (int)Math.Ceiling((double)item.ContentLength / (double)1024);
+                            file.Size = (int)Math.Ceiling((double)item.ContentLength / 1024);
                             // Each file's action comes from its own change type. Files listed by
                             // folder instead keep the default action.
                             file.Action = this.GetActionFromTfsChangeType(change.ChangeType);
@@ -1374,7 +1374,7 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
                     file.RevisionKey = item.ChangesetId.ToString();
                     file.Revision = item.ChangesetId.ToString();
                     // Kilobytes rounded up, so a 1-byte file reports 1 and an empty one reports 0.
-                    file.Size = (int)Math.Ceiling((double)item.ContentLength / (double)1024);
+                    file.Size = (int)Math.Ceiling((double)item.ContentLength / 1024);
 
                     files.Add(file);
                 }
@@ -1543,8 +1543,7 @@ namespace Branonor.SpiraTest.PlugIns.TfsProvider
             // Substring throw, and a null input throws on Length.
             if (input.Length > maxLength)
             {
-                string returnStr = input.Substring(0, maxLength);
-                return returnStr;
+                return input.Substring(0, maxLength);
             }
             else
             {
